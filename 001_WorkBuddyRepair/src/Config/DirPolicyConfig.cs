@@ -192,6 +192,9 @@ namespace WorkBuddyRepair.Config
         public static bool IsDriveRoot(string path)
         {
             if (string.IsNullOrWhiteSpace(path)) return false;
+            // `C:` 是盘符相对路径，GetFullPath 会把它解析成该盘的当前目录，故先按原文判断
+            var trimmed = path.Trim().TrimEnd('\\', '/');
+            if (trimmed.Length == 2 && char.IsLetter(trimmed[0]) && trimmed[1] == ':') return true;
             string normalized;
             try { normalized = Path.GetFullPath(path).TrimEnd('\\', '/').ToLowerInvariant(); }
             catch { normalized = path.TrimEnd('\\', '/').ToLowerInvariant(); }

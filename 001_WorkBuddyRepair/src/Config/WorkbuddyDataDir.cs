@@ -18,6 +18,10 @@ namespace WorkBuddyRepair.Config
     {
         public static string ConfigDir => _configDir.Value;
 
+        /// <summary>安装目录：WB_REPAIR_INSTALL_DIR，缺省为本程序所在目录。</summary>
+        public static string InstallDir =>
+            Environment.GetEnvironmentVariable("WB_REPAIR_INSTALL_DIR") ?? AppContext.BaseDirectory;
+
         private const string DefaultDataFolderName = ".workbuddy";
 
         private static string Resolve()
@@ -43,10 +47,8 @@ namespace WorkBuddyRepair.Config
         {
             try
             {
-                var installDir = Environment.GetEnvironmentVariable("WB_REPAIR_INSTALL_DIR")
-                                 ?? AppContext.BaseDirectory;
                 var productPath = Path.Combine(
-                    installDir, "app.asar.unpacked", "cli", "product.json");
+                    InstallDir, "app.asar.unpacked", "cli", "product.json");
                 if (!File.Exists(productPath)) return DefaultDataFolderName;
 
                 var json = JObject.Parse(File.ReadAllText(productPath));

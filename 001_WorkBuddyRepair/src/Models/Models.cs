@@ -3,14 +3,6 @@ using Newtonsoft.Json;
 
 namespace WorkBuddyRepair.Models;
 
-public enum IssueKind
-{
-    DirInaccessible,
-    AsarUnpacked,
-    DiskSpace,
-    Network
-}
-
 public static class IssueKindExtensions
 {
     public static string ToKindString(this IssueKind kind) => kind switch
@@ -87,4 +79,10 @@ public sealed class RepairIssue
 
     [JsonProperty("reasons")]
     public string[] Reasons { get; set; } = [];
+}
+
+public static class FixPolicies
+{
+    public const string Repair = "repair";
+    public const string Reset = "reset";
 }

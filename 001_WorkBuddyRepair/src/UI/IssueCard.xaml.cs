@@ -17,7 +17,7 @@ namespace WorkBuddyRepair.UI
         public IssueCard(RepairIssue issue, Action? onBadgeClick = null)
         {
             _onBadgeClick = onBadgeClick;
-            this.DataContext = new IssueCardViewModel(issue, hasShortcutRecovery: onBadgeClick != null);
+            this.DataContext = new IssueCardViewModel(issue, hasBadgeAction: onBadgeClick != null);
             InitializeComponent();
         }
 

@@ -421,7 +421,7 @@ namespace WorkBuddyRepair.UI
             AuditLogger.Info("ui.feedback.opened");
             var dlg = new FeedbackDialog(
                 appName: AppNameResolver.Current(),
-                osVersion: Environment.OSVersion.ToString(),
+                os: Environment.OSVersion.ToString(),
                 issueCount: _issues.Length,
                 reason: _context.Reason)
             {
@@ -562,6 +562,8 @@ namespace WorkBuddyRepair.UI
             _relaunchCts?.Dispose();
             _relaunchCts = null;
             base.OnClosed(e);
+            // ShutdownMode 为 OnExplicitShutdown：主窗口关闭即结束，让 Program 写出遥测与日志
+            Application.Current.Shutdown();
         }
 
         private void MaybeRelaunchMainApp(bool killExisting = false)
