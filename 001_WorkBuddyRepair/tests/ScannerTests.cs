@@ -52,7 +52,7 @@ public class ScannerTests
         TestEnvironment.Reset();
         var skills = EntryPath("workbuddy-skills");
         Directory.CreateSymbolicLink(skills, Path.Combine(TestEnvironment.Root, "gone"));
-        var claw = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "WorkBuddy")).FullName + "/Claw";
+        var claw = Path.Combine(Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "WorkBuddy")).FullName, "Claw");
         Directory.CreateSymbolicLink(claw, claw);
 
         var issues = DirectoryScanner.ScanAll();
