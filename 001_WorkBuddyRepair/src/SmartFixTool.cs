@@ -120,7 +120,7 @@ namespace WorkBuddyRepair
                 return null;
             }
 
-            return fileName.Substring(0, fileName.Length - BuddyExeSuffix.Length);
+            return Path.GetFileNameWithoutExtension(fileName);
         }
     }
 

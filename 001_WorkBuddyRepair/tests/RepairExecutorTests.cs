@@ -25,6 +25,8 @@ public class RepairExecutorTests
         {
             Issue("claw-workspace", @"D:\"),
             Issue("claw-workspace-system-dir", @"C:\Program Files\WorkBuddy", "warning", "system-protected-dir"),
+            Issue("claw-workspace-child", @"D:\work", reasons: "write-probe-failed: denied"),
+            Issue("claw-workspace-child", @"C:\Program Files\WorkBuddy\ws", reasons: "write-probe-failed: denied"),
         };
 
         var script = Script(issues);
@@ -32,9 +34,13 @@ public class RepairExecutorTests
 
         Assert.Contains("# skip drive-root", script);
         Assert.Contains("# skip claw-workspace-system-dir", script);
-        Assert.DoesNotContain("& icacls", script);
+        Assert.DoesNotContain(@"& icacls 'D:\' ", script);
+        Assert.DoesNotContain(@"& icacls 'C:\Program Files\WorkBuddy' ", script);
+        // The skipped parents repair nothing, so their children are repaired on their own.
+        Assert.Contains(@"& icacls 'D:\work' /reset /T", script);
+        Assert.Contains(@"& icacls 'C:\Program Files\WorkBuddy\ws' /reset /T", script);
         Assert.Contains("# skip drive-root", manual);
-        Assert.DoesNotContain("& icacls", manual);
+        Assert.DoesNotContain(@"& icacls 'D:\' ", manual);
     }
 
     [Fact]
@@ -66,15 +72,24 @@ public class RepairExecutorTests
     public void FallbackHomeIsRepairedFirst()
     {
         var skills = @"Z:\WorkBuddy\.workbuddy\skills";
-        var script = TestEnvironment.WithEnvironment("WORKBUDDY_FALLBACK_HOME", @"Z:\WorkBuddy", () => Script(
+        var outside = @"C:\Users\u\AppData\Local\WorkBuddy";
+        var issues = new[]
+        {
             Issue("workbuddy-app", @"Z:\WorkBuddy\.workbuddy\app", reasons: "write-probe-failed: denied"),
-            Issue("workbuddy-skills", skills, reasons: "reparse-cyclic")));
+            Issue("workbuddy-skills", skills, reasons: "reparse-cyclic"),
+            Issue("local-app-data", outside, reasons: "write-probe-failed: denied"),
+        };
+        var (script, manual) = TestEnvironment.WithEnvironment("WORKBUDDY_FALLBACK_HOME", @"Z:\WorkBuddy",
+            () => (Script(issues), RepairExecutor.GetManualFixCommand(issues)));
 
         var fallback = script.IndexOf("# --- fallback-home: icacls on root (non-recursive: reparse child exists) ---");
         Assert.InRange(fallback, 0, script.IndexOf("# --- workbuddy-app"));
         Assert.Contains(@"& icacls 'Z:\WorkBuddy' /reset /C /Q", script);
         Assert.Contains("# skip: covered by fallback-home root repair above", script);
         Assert.Contains($"Rename-Item -LiteralPath '{skills}'", script);
+        // A folder outside the fallback root is not covered by its repair.
+        Assert.Contains($"& icacls '{outside}' /remove:d", script);
+        Assert.Contains($"& icacls '{outside}' /remove:d", manual);
     }
 
     [Fact]

@@ -315,8 +315,8 @@ namespace WorkBuddyRepair.Repair
                             break;
                         }
 
-                        // ★ fallback-home 根已在上方修复时，只有 reparse 类 issue 仍单独处理
-                        bool fallbackOverrides = fallbackRootSuppressed && !IsReparseIssue(issue);
+                        // ★ fallback-home 根已在上方修复时，其下只有 reparse 类 issue 仍单独处理
+                        bool fallbackOverrides = fallbackRootSuppressed && !IsReparseIssue(issue) && IsSameOrParentDir(escapedHome!, issue.Path);
                         if (fallbackOverrides)
                         {
                             scriptLines.Add("# skip: covered by fallback-home root repair above");
@@ -395,8 +395,8 @@ namespace WorkBuddyRepair.Repair
                         lines.Add("# skip drive-root: never run icacls on a drive root (/reset /T would recurse the whole volume)");
                         continue;
                     }
-                    // ★ fallback-home 根已在上方修复时，只有 reparse 类 issue 仍单独处理
-                    bool fallbackOverrides = fallbackMounted && !IsReparseIssue(issue);
+                    // ★ fallback-home 根已在上方修复时，其下只有 reparse 类 issue 仍单独处理
+                    bool fallbackOverrides = fallbackMounted && !IsReparseIssue(issue) && IsSameOrParentDir(escapedHomeForManual!, issue.Path);
 
                     if (fallbackOverrides)
                     {
@@ -511,6 +511,9 @@ namespace WorkBuddyRepair.Repair
                 {
                     if (ReferenceEquals(other, issue)) return false;
                     var otherPath = NormalizePath(other.Path);
+                    // 脚本跳过的父目录（卷根、系统目录、配置无效）不修复，覆盖不了子项
+                    if (other.KindStr == "claw-workspace-config-invalid" || other.KindStr == "claw-workspace-system-dir"
+                        || DirPolicyConfig.IsDriveRoot(other.Path)) return false;
                     return ShouldRecurse(other, issues) && IsParentDir(otherPath, issuePath);
                 });
                 if (!covered) result.Add(issue);
@@ -557,6 +560,10 @@ namespace WorkBuddyRepair.Repair
         }
 
         private static string NormalizePath(string p) => p.TrimEnd('\\', '/');
+
+        private static bool IsSameOrParentDir(string parent, string child) =>
+            string.Equals(NormalizePath(parent), NormalizePath(child), StringComparison.OrdinalIgnoreCase)
+            || IsParentDir(NormalizePath(parent), NormalizePath(child));
 
         private static DirRepairPolicy? FindRepairPolicy(string kindStr, string path)
         {

@@ -505,7 +505,8 @@ namespace WorkBuddyRepair.UI
                             _context.Issues.Where(i => !repairedKindStrs.Contains(i.KindStr)).ToArray(),
                             remaining.ToArray());
 
-                        SetPhase(RepairPhase.Success);
+                        // 仍有致命问题时回到问题列表，不显示「即将重新启动」
+                        SetPhase(_issues.Any(i => i.Severity == "fatal") ? RepairPhase.Idle : RepairPhase.Success);
 
                         _repairedFatal = repairIssues.Any(i => i.Severity == "fatal");
 
