@@ -506,12 +506,13 @@ namespace WorkBuddyRepair.UI
                             remaining.ToArray());
 
                         // 仍有致命问题时回到问题列表，不显示「即将重新启动」
-                        SetPhase(_issues.Any(i => i.Severity == "fatal") ? RepairPhase.Idle : RepairPhase.Success);
+                        bool fatalRemains = _issues.Any(i => i.Severity == "fatal");
+                        SetPhase(fatalRemains ? RepairPhase.Idle : RepairPhase.Success);
 
                         _repairedFatal = repairIssues.Any(i => i.Severity == "fatal");
 
                         // 不再有致命问题——稍后自动重新启动主程序并关闭窗口
-                        if (!_issues.Any(i => i.Severity == "fatal"))
+                        if (!fatalRemains)
                         {
                             _relaunchCts?.Cancel();
                             _relaunchCts = new CancellationTokenSource();
