@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Newtonsoft.Json;
 using WorkBuddyRepair.Config;
 using WorkBuddyRepair.Logger;
 using WorkBuddyRepair.Models;
@@ -88,9 +89,9 @@ namespace WorkBuddyRepair.Repair
                     AuditLogger.Info("repair.success", null);
                     return new RepairResult { Success = true };
                 }
-                var errsMsg = string.IsNullOrWhiteSpace(errorContent) ? $"exit code {exitCode}" : (errorContent ?? "").Trim();
-                AuditLogger.Error("repair.failed", new { exitCode, error = errsMsg });
-                return new RepairResult { Success = false, ErrorMessage = errsMsg };
+                var errorMessage = string.IsNullOrWhiteSpace(errorContent) ? $"exit code {exitCode}" : errorContent.Trim();
+                AuditLogger.Error("repair.failed", new { exitCode, error = errorMessage });
+                return new RepairResult { Success = false, ErrorMessage = errorMessage };
             }
             catch (OperationCanceledException)
             {
@@ -162,8 +163,8 @@ namespace WorkBuddyRepair.Repair
             {
                 // 读取并解析 config
                 var json = File.ReadAllText(configPath);
-                var root = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, object?>>(json)
-                           ?? new System.Collections.Generic.Dictionary<string, object?>();
+                var root = JsonConvert.DeserializeObject<Dictionary<string, object?>>(json)
+                           ?? new Dictionary<string, object?>();
 
                 // 验证目标可写
                 var target = DirPolicyConfig.DefaultUserWorkspaceRoot();
@@ -186,16 +187,16 @@ namespace WorkBuddyRepair.Repair
 
                 // 原子替换：写临时文件 → Flush(true) 强制落盘 → 单次 File.Replace 原子交换。
                 // 写失败/进程中断时，旧的 configPath 文件不会损坏。
-                var settings = new Newtonsoft.Json.JsonSerializerSettings
+                var settings = new JsonSerializerSettings
                 {
-                    Formatting = Newtonsoft.Json.Formatting.Indented
+                    Formatting = Formatting.Indented
                 };
-                var newJson = Newtonsoft.Json.JsonConvert.SerializeObject(root, settings);
+                var newJson = JsonConvert.SerializeObject(root, settings);
                 var tmp = configPath + ".tmp";
                 using (var f = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    var utf8Bom = new UTF8Encoding(false);
-                    var bytes = utf8Bom.GetBytes(newJson);
+                    var utf8NoBom = new UTF8Encoding(false);
+                    var bytes = utf8NoBom.GetBytes(newJson);
                     f.Write(bytes, 0, bytes.Length);
                     f.Flush(true); // 强制刷盘，防止断电后临时文件内容丢失
                 }
@@ -210,19 +211,19 @@ namespace WorkBuddyRepair.Repair
 
                 // ★ 从 issue 列表中移除已成功重写的 claw-workspace-system-dir；
                 // ★ 同时移除同一旧根目录下的 claw-workspace-child。
-                foreach (var ii in issues.Where(i => i.KindStr == "claw-workspace-system-dir"))
-                    done.Add(ii);
+                foreach (var issue in issues.Where(i => i.KindStr == "claw-workspace-system-dir"))
+                    done.Add(issue);
 
                 var oldRoot = DirPolicyConfig.ExpandPath(oldRawValue ?? "").TrimEnd('\\', '/');
                 if (!string.IsNullOrEmpty(oldRoot))
                 {
-                    foreach (var ii in issues.Where(i =>
+                    foreach (var issue in issues.Where(i =>
                         i.KindStr == "claw-workspace-child" &&
                         !done.Contains(i) &&
                         !string.IsNullOrEmpty(i.Path) &&
                         i.Path.StartsWith(oldRoot + "\\", StringComparison.OrdinalIgnoreCase)))
                     {
-                        done.Add(ii);
+                        done.Add(issue);
                     }
                 }
             }
@@ -264,26 +265,25 @@ namespace WorkBuddyRepair.Repair
 
             // ★ 顶层 fallback-home 兜底：设置了 WORKBUDDY_FALLBACK_HOME 且存在 fatal DirInaccessible 时，
             //   先修复 fallback 根目录；含 reparse 子项时不递归。
-            var escapedHome = Environment.GetEnvironmentVariable("WORKBUDDY_FALLBACK_HOME");
-            bool fallbackRootSuppressed = !string.IsNullOrEmpty(escapedHome)
+            var fallbackHome = Environment.GetEnvironmentVariable("WORKBUDDY_FALLBACK_HOME");
+            bool repairFallbackRoot = !string.IsNullOrEmpty(fallbackHome)
                 && issues.Any(i =>
                     i.Severity == "fatal"
                     && i.Kind == IssueKind.DirInaccessible);
-            if (fallbackRootSuppressed)
+            if (repairFallbackRoot)
             {
                 var fallbackIssues = issues.Where(i => i.Kind == IssueKind.DirInaccessible).ToArray();
-                bool hasReparseChild = !string.IsNullOrEmpty(escapedHome)
-                    && HasReparseChildDescendant(fallbackIssues, escapedHome!);
-                bool useRecursive = string.IsNullOrEmpty(escapedHome) || !hasReparseChild;
+                bool hasReparseChild = HasReparseChildDescendant(fallbackIssues, fallbackHome!);
+                bool useRecursive = !hasReparseChild;
                 scriptLines.Add("# --- fallback-home: icacls on root" + (useRecursive ? " (recursive)" : " (non-recursive: reparse child exists)") + " ---");
-                scriptLines.AddRange(BuildDirectoryRepairStatements(escapedHome!, null, false, escapedErrorFile, escapedPsLog, recursive: useRecursive));
+                scriptLines.AddRange(BuildDirectoryRepairStatements(fallbackHome!, null, false, escapedErrorFile, escapedPsLog, recursive: useRecursive));
                 scriptLines.Add("");
             }
 
             // ★ 去重：在 repair 层按路径去重，防止 icacls /T 对已修复父目录重复穿透。
             // （例如已修复 Z:\WorkBuddy 后，Z:\WorkBuddy\.claude 单独穿透是多余的）
-            var driveOtherIssues = issues.Where(i => i.Kind == IssueKind.DirInaccessible).ToArray();
-            var coveredIssues = new HashSet<RepairIssue>(FilterCoveredDirs(driveOtherIssues));
+            var dirIssues = issues.Where(i => i.Kind == IssueKind.DirInaccessible).ToArray();
+            var uncoveredIssues = new HashSet<RepairIssue>(FilterCoveredDirs(dirIssues));
 
             foreach (var issue in issues)
             {
@@ -309,19 +309,19 @@ namespace WorkBuddyRepair.Repair
 
                         // ★ 硬护栏：永远不对盘卷根 (X:\) 跑 icacls，
                         // 确保 /T 不会落到 drive root 上触发全盘扫描。
-                        if (Config.DirPolicyConfig.IsDriveRoot(issue.Path))
+                        if (DirPolicyConfig.IsDriveRoot(issue.Path))
                         {
                             scriptLines.Add("# skip drive-root: never run icacls on a drive root (/reset /T would recurse the whole volume)");
                             break;
                         }
 
                         // ★ fallback-home 根已在上方修复时，其下只有 reparse 类 issue 仍单独处理
-                        bool fallbackOverrides = fallbackRootSuppressed && !IsReparseIssue(issue) && IsSameOrParentDir(escapedHome!, issue.Path);
+                        bool fallbackOverrides = repairFallbackRoot && !IsReparseIssue(issue) && IsSameOrParentDir(fallbackHome!, issue.Path);
                         if (fallbackOverrides)
                         {
                             scriptLines.Add("# skip: covered by fallback-home root repair above");
                         }
-                        else if (!fallbackRootSuppressed && !coveredIssues.Contains(issue))
+                        else if (!repairFallbackRoot && !uncoveredIssues.Contains(issue))
                         {
                             // 该 issue 已被某个会递归修复的父目录覆盖
                             scriptLines.Add("# skip: covered by a recursive parent /T repair above");
@@ -334,7 +334,7 @@ namespace WorkBuddyRepair.Repair
                             bool isBrokenJunction = issue.Reasons.Any(r => r.StartsWith("broken-junction") || r.StartsWith("reparse-cyclic"));
 
                             // ★ 当子项中有 reparse point 时，非递归修父目录
-                            bool recursive = ShouldRecurse(issue, driveOtherIssues);
+                            bool recursive = ShouldRecurse(issue, dirIssues);
 
                             scriptLines.AddRange(BuildDirectoryRepairStatements(issue.Path, policy, isBrokenJunction, escapedErrorFile, escapedPsLog, recursive));
                         }
@@ -342,7 +342,7 @@ namespace WorkBuddyRepair.Repair
 
                     case IssueKind.AsarUnpacked:
                         // 这类不在脚本里修，单独提示
-                        scriptLines.Add($"# skip asar-unpacked: reinstall required");
+                        scriptLines.Add("# skip asar-unpacked: reinstall required");
                         break;
 
                     default:
@@ -369,18 +369,18 @@ namespace WorkBuddyRepair.Repair
             };
 
             // ★ 顶层 fallback-home 兜底（与 BuildPowerShellScript 自动修复路径一致）
-            var escapedHomeForManual = Environment.GetEnvironmentVariable("WORKBUDDY_FALLBACK_HOME");
-            bool fallbackMounted = !string.IsNullOrEmpty(escapedHomeForManual)
+            var fallbackHome = Environment.GetEnvironmentVariable("WORKBUDDY_FALLBACK_HOME");
+            bool repairFallbackRoot = !string.IsNullOrEmpty(fallbackHome)
                 && issues.Any(i =>
                     i.Severity == "fatal"
                     && i.Kind == IssueKind.DirInaccessible);
-            if (fallbackMounted)
+            if (repairFallbackRoot)
             {
                 var fallbackIssues = issues.Where(i => i.Kind == IssueKind.DirInaccessible).ToArray();
-                bool hasReparseChild = HasReparseChildDescendant(fallbackIssues, escapedHomeForManual!);
+                bool hasReparseChild = HasReparseChildDescendant(fallbackIssues, fallbackHome!);
                 bool useRecursive = !hasReparseChild;
                 lines.Add("# --- fallback-home: icacls on root" + (useRecursive ? " (recursive)" : " (non-recursive: reparse child exists)") + " ---");
-                lines.AddRange(BuildDirectoryRepairStatements(escapedHomeForManual!, null, false, null, null, recursive: useRecursive));
+                lines.AddRange(BuildDirectoryRepairStatements(fallbackHome!, null, false, null, null, recursive: useRecursive));
                 lines.Add("");
             }
 
@@ -390,13 +390,13 @@ namespace WorkBuddyRepair.Repair
                 if (issue.Kind == IssueKind.DirInaccessible)
                 {
                     // ★ 永远不动卷根（IsDriveRoot 护栏，防止 /T 全盘递归）
-                    if (Config.DirPolicyConfig.IsDriveRoot(issue.Path))
+                    if (DirPolicyConfig.IsDriveRoot(issue.Path))
                     {
                         lines.Add("# skip drive-root: never run icacls on a drive root (/reset /T would recurse the whole volume)");
                         continue;
                     }
                     // ★ fallback-home 根已在上方修复时，其下只有 reparse 类 issue 仍单独处理
-                    bool fallbackOverrides = fallbackMounted && !IsReparseIssue(issue) && IsSameOrParentDir(escapedHomeForManual!, issue.Path);
+                    bool fallbackOverrides = repairFallbackRoot && !IsReparseIssue(issue) && IsSameOrParentDir(fallbackHome!, issue.Path);
 
                     if (fallbackOverrides)
                     {
