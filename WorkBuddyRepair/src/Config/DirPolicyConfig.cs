@@ -149,14 +149,14 @@ namespace WorkBuddyRepair.Config
                 if (dict is null) return new ConfiguredRootResult(null, "", InvalidReason: "app-config.json 解析为空");
                 if (!dict.TryGetValue("defaultWorkspacePath", out var raw) || raw is null) return default;
                 var rawString = raw as string ?? raw.ToString() ?? "";
-                var raw2 = rawString.Trim();
-                if (raw2.Length == 0) return default;
+                var trimmed = rawString.Trim();
+                if (trimmed.Length == 0) return default;
                 // 先展开环境变量（%USERPROFILE%）再净化
-                var expanded = ExpandPath(raw2);
+                var expanded = ExpandPath(trimmed);
                 // 净化：只接受绝对路径且不含 ..
                 if (!Path.IsPathRooted(expanded) || expanded.Contains(".."))
-                    return new ConfiguredRootResult(null, raw2, $"defaultWorkspacePath 非绝对路径或含 ..：{raw2}");
-                return new ConfiguredRootResult(expanded, raw2, null);
+                    return new ConfiguredRootResult(null, trimmed, $"defaultWorkspacePath 非绝对路径或含 ..：{trimmed}");
+                return new ConfiguredRootResult(expanded, trimmed, null);
             }
             catch (Exception ex)
             { return new ConfiguredRootResult(null, "", $"读取 app-config.json 失败：{ex.Message}"); }

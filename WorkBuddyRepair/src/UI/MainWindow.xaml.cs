@@ -69,8 +69,8 @@ namespace WorkBuddyRepair.UI
             {
                 var scanned = new List<RepairIssue>();
                 scanned.AddRange(DirectoryScanner.ScanAll(includeIntegrity: false));
-                var reg = AppIntegrityScanner.Scan();
-                if (reg != null) scanned.Add(reg);
+                var integrityIssue = AppIntegrityScanner.Scan();
+                if (integrityIssue != null) scanned.Add(integrityIssue);
                 scanned.AddRange(SystemCheckScanner.ScanAll());
                 merged = MergeIssues(_context.Issues, scanned.ToArray());
             }
@@ -290,7 +290,7 @@ namespace WorkBuddyRepair.UI
             {
                 Action onReinstall = issue.Kind == IssueKind.AsarUnpacked
                     ? () => OnReinstallClick(null, null)
-                    : (Action)null;
+                    : null;
                 IssueListPanel.Children.Add(new IssueCard(issue, onReinstall));
                 IssueListPanel.Children.Add(MakeSpacer());
             }
@@ -495,8 +495,8 @@ namespace WorkBuddyRepair.UI
                         // 修复成功——二次校验（只重扫目录+注册表，不审计文件完整性）
                         var remaining = new List<RepairIssue>();
                         remaining.AddRange(DirectoryScanner.ScanAll(includeIntegrity: false));
-                        var reg = AppIntegrityScanner.Scan();
-                        if (reg != null) remaining.Add(reg);
+                        var integrityIssue = AppIntegrityScanner.Scan();
+                        if (integrityIssue != null) remaining.Add(integrityIssue);
 
                         // 移除已修复的问题项
                         var repairedKindStrs = new HashSet<string>(
