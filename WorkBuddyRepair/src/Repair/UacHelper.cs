@@ -72,7 +72,7 @@ public static class UacHelper
             }
             return proc.ExitCode;
         }
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+        catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
             // User cancelled UAC prompt
             throw new OperationCanceledException("User cancelled UAC prompt", ex);

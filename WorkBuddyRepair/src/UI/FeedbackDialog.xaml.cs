@@ -70,9 +70,7 @@ namespace WorkBuddyRepair.UI
                 string? failMsg = null;
                 try
                 {
-                    var (outPath, count) = PackLogs();
-                    zipPath = outPath;
-                    entryCount = count;
+                    (zipPath, entryCount) = PackLogs();
                 }
                 catch (Exception ex)
                 {

@@ -216,18 +216,18 @@ namespace WorkBuddyRepair.UI
             }
 
             element.MaxHeight = from;
-            var height = new System.Windows.Media.Animation.DoubleAnimation(from, to, new System.Windows.Duration(TimeSpan.FromMilliseconds(180)))
+            var animation = new DoubleAnimation(from, to, new Duration(TimeSpan.FromMilliseconds(180)))
             {
-                EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
+                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
-            element.BeginAnimation(FrameworkElement.MaxHeightProperty, height);
+            element.BeginAnimation(FrameworkElement.MaxHeightProperty, animation);
         }
 
         private static void AnimateCollapse(FrameworkElement element)
         {
-            var animation = new System.Windows.Media.Animation.DoubleAnimation(element.ActualHeight, 0, new System.Windows.Duration(TimeSpan.FromMilliseconds(150)))
+            var animation = new DoubleAnimation(element.ActualHeight, 0, new Duration(TimeSpan.FromMilliseconds(150)))
             {
-                EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseIn }
+                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn }
             };
             animation.Completed += (_, _) => element.Visibility = Visibility.Collapsed;
             element.BeginAnimation(FrameworkElement.MaxHeightProperty, animation);
